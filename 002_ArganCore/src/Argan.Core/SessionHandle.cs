@@ -1,0 +1,4 @@
+namespace Argan.Core;
+
+/// Client session handle.
+public sealed record SessionHandle(Session Session);
