@@ -2,6 +2,13 @@ namespace Argan.Core;
 
 public sealed class InvalidTransitionException : InvalidOperationException
 {
+    public InvalidTransitionException(SessionPhase from, SessionAction action)
+        : base($"Cannot {action} while {from}")
+    {
+        From = from;
+        Action = action;
+    }
+
     public SessionPhase From { get; }
     public SessionAction Action { get; }
 }
