@@ -18,6 +18,8 @@ public sealed class CaptureState
     private DateTime? _pausedAt;
     private string? _outputPath; // remembered for restart
 
+    public bool IsRecording => _recording;
+
     private Timer? _elapsedTimer;
     private Timer? _micLevelTimer;
 
