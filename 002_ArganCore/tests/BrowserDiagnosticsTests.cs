@@ -46,6 +46,18 @@ public class BrowserDiagnosticsTests(StandInBackend standIn) : IClassFixture<Sta
     }
 
     [Fact]
+    public async Task CancelledLaunchLeavesNoBrowserRunning()
+    {
+        var profile = ProfileDirectory();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new CdpDiagnosticsCapture().StartAsync(new Uri("http://127.0.0.1/"), profile, new CancellationToken(canceled: true)));
+        var pid = int.Parse(File.ReadAllText(Path.Combine(profile, "argan-chrome.pid")));
+
+        bool Running() { try { return !Process.GetProcessById(pid).HasExited; } catch (ArgumentException) { return false; } }
+        for (var waited = 0; Running() && waited < 5_000; waited += 100) await Task.Delay(100);
+        Assert.False(Running());
+    }
+
+    [Fact]
     public async Task WithoutABrowserTheSessionGoesOnWithoutDiagnostics()
     {
         var installed = ChromeLauncher.FindBrowser();

@@ -111,30 +111,40 @@ public static partial class ChromeLauncher
         // Poll for the port announcement (Chrome writes it to stderr within ~200ms normally).
         // 15s is generous — some machines need a few seconds for cold-start AV checks.
         var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(15);
-        while (DateTime.UtcNow < deadline)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            string snapshot;
-            lock (stderrGate) snapshot = stderr.ToString();
-            var match = DevToolsListeningPattern().Match(snapshot);
-            if (match.Success && int.TryParse(match.Groups[1].Value, out int stderrPort))
+            while (DateTime.UtcNow < deadline)
             {
-                Log.Info($"chrome.launch: {binary} on debug port {stderrPort}");
-                return new Launched(p, stderrPort, profileDir);
+                ct.ThrowIfCancellationRequested();
+                string snapshot;
+                lock (stderrGate) snapshot = stderr.ToString();
+                var match = DevToolsListeningPattern().Match(snapshot);
+                if (match.Success && int.TryParse(match.Groups[1].Value, out int stderrPort))
+                {
+                    Log.Info($"chrome.launch: {binary} on debug port {stderrPort}");
+                    return new Launched(p, stderrPort, profileDir);
+                }
+                // Newer Chrome builds write {profile}/DevToolsActivePort instead of stderr.
+                int? portFilePort = ReadPortFile(portFile);
+                if (portFilePort is int pf)
+                {
+                    Log.Info($"chrome.launch: {binary} on debug port {pf} (port file)");
+                    return new Launched(p, pf, profileDir);
+                }
+                if (p.HasExited)
+                {
+                    string tail = snapshot.Length > 400 ? snapshot[^400..] : snapshot;
+                    throw new BrowserLaunchException($"browser exited before opening a debug port (status {p.ExitCode}); stderr: {(tail.Length == 0 ? "<none>" : tail)}");
+                }
+                await Task.Delay(150, ct).ConfigureAwait(false);
             }
-            // Newer Chrome builds write {profile}/DevToolsActivePort instead of stderr.
-            int? portFilePort = ReadPortFile(portFile);
-            if (portFilePort is int pf)
-            {
-                Log.Info($"chrome.launch: {binary} on debug port {pf} (port file)");
-                return new Launched(p, pf, profileDir);
-            }
-            if (p.HasExited)
-            {
-                string tail = snapshot.Length > 400 ? snapshot[^400..] : snapshot;
-                throw new BrowserLaunchException($"browser exited before opening a debug port (status {p.ExitCode}); stderr: {(tail.Length == 0 ? "<none>" : tail)}");
-            }
-            await Task.Delay(150, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // The caller gave up: nothing will own this browser, so don't leave it holding the profile.
+            try { p.Kill(entireProcessTree: true); } catch { /* ignore */ }
+            p.Dispose();
+            throw;
         }
         string finalSnapshot;
         lock (stderrGate) finalSnapshot = stderr.ToString();
