@@ -23,10 +23,10 @@ public class BackendTests(StandInBackend standIn) : IClassFixture<StandInBackend
     }
 
     [Fact]
-    public async Task RefusedCallsAreBackendNotFound()
+    public async Task RefusedCallsAreNotAuthenticatedOrNotFound()
     {
         using var stranger = standIn.Client("wrong-token");
-        await Assert.ThrowsAsync<BackendNotFoundException>(() => stranger.CurrentUserAsync());
+        await Assert.ThrowsAsync<BackendNotAuthenticatedException>(() => stranger.CurrentUserAsync());
         using var backend = standIn.Client();
         await Assert.ThrowsAsync<BackendNotFoundException>(() => backend.ListScenariosAsync("no-such-project"));
         await Assert.ThrowsAsync<BackendNotFoundException>(() => backend.CreateSessionAsync("no-such-scenario", "http://app.test/", Screen, AnalysisMode.Qa));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.WebSockets;
@@ -48,7 +49,12 @@ public sealed class HttpBackend : IBackendClient, IDisposable
         using var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
         if (!resp.IsSuccessStatusCode)
         {
-            throw new BackendNotFoundException();
+            throw resp.StatusCode switch
+            {
+                HttpStatusCode.Unauthorized => new BackendNotAuthenticatedException(),
+                HttpStatusCode.NotFound => new BackendNotFoundException(),
+                _ => new BackendException("request failed: " + (int)resp.StatusCode),
+            };
         }
         return await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
     }
