@@ -7,7 +7,7 @@ namespace Argan.Core;
 /// <summary>
 /// The slice of the Argan backend the desktop app drives: token minting, the
 /// project / scenario library, and the per-session live event stream + final
-/// video. Kept as an interface (not the concrete BackendClient) so the
+/// video. Kept as an interface (not the concrete HttpBackend) so the
 /// capture/event pipeline can be tested entirely in-memory.
 /// </summary>
 public interface IBackendClient

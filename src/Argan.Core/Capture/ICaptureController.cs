@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace Argan.Core;
 
 /// <summary>
-/// Recording backend pluggable behind SessionController. This interface
+/// Recording backend pluggable behind RecordingSession. This interface
 /// keeps the orchestrator platform-agnostic so it can be exercised with a fake.
 /// </summary>
 public interface ICaptureController
