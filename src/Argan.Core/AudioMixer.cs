@@ -25,8 +25,6 @@ public static class AudioMixer
             mixed[i] = (short)Math.Clamp(sum, short.MinValue, short.MaxValue);
         }
 
-        var remMic = mic[n..];
-        var remSys = sys[n..];
-        return (mixed, remMic, remSys);
+        return (mixed, mic[n..], sys[n..]);
     }
 }

@@ -20,7 +20,7 @@ public sealed class SessionStateMachine
 
     public void Apply(SessionAction action)
     {
-        var next = (Phase, action) switch
+        Phase = (Phase, action) switch
         {
             (SessionPhase.Idle, SessionAction.OpenSetup) => SessionPhase.Setup,
             (SessionPhase.Setup, SessionAction.CancelSetup) => SessionPhase.Idle,
@@ -38,6 +38,5 @@ public sealed class SessionStateMachine
             (SessionPhase.Paused, SessionAction.Delete) => SessionPhase.Idle,
             _ => throw new InvalidTransitionException(Phase, action),
         };
-        Phase = next;
     }
 }

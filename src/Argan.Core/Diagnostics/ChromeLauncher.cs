@@ -30,7 +30,7 @@ public static partial class ChromeLauncher
         string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var list = new List<string>
+        return new List<string>
         {
             Path.Combine(programFiles, "Google", "Chrome", "Application", "chrome.exe"),
             Path.Combine(programFilesX86, "Google", "Chrome", "Application", "chrome.exe"),
@@ -39,7 +39,6 @@ public static partial class ChromeLauncher
             Path.Combine(programFiles, "Microsoft", "Edge", "Application", "msedge.exe"),
             Path.Combine(localAppData, "Chromium", "Application", "chrome.exe"),
         };
-        return list;
     }
 
     public static string? FindBrowser() => CandidateBinaries.FirstOrDefault(File.Exists);
