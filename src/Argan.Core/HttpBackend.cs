@@ -23,7 +23,8 @@ public sealed class HttpBackend : IBackendClient, IDisposable
         _http = new HttpClient(handler ?? new SocketsHttpHandler());
         _wsGate = new SemaphoreSlim(1, 1);
     }
-    private Uri _baseUrl; private string _token;
+    private readonly Uri _baseUrl;
+    private readonly string _token;
 
     public void Dispose()
     {
