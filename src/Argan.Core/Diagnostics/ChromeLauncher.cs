@@ -226,7 +226,7 @@ public static partial class ChromeLauncher
             // two keys Chrome writes into the profile Preferences JSON.
             var fixedText = s.Replace("\"exit_type\":\"Crashed\"", "\"exit_type\":\"Normal\"")
                              .Replace("\"exited_cleanly\":false", "\"exited_cleanly\":true");
-            if (!ReferenceEquals(fixedText, s) && fixedText != s) File.WriteAllText(prefs, fixedText);
+            if (fixedText != s) File.WriteAllText(prefs, fixedText);
         }
         catch { /* prefs may be locked mid-shutdown — benign, next launch rewrites it */ }
     }
